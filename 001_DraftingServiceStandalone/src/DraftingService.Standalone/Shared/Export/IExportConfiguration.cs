@@ -1,0 +1,10 @@
+using System;
+
+namespace DraftingService.Shared.Export {
+
+    public interface IExportConfiguration {
+
+        Guid Id { get; }
+        string ExportType { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace DraftingService.Shared.Export {
+
+    public class ODonnelExportConfiguration : ODonnelAndMistroBaseExportConfiguration {
+
+        public ODonnelExportConfiguration() : base() {
+            ExportType = "ODonnelExport";
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DraftingService.Shared.Models
+{
+    public class AuthApplicationIdentifierResponse
+    {
+        public string ApplicationIdentifier { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DraftingService.Shared.Export {
+
+    public interface IExportDirectionConfiguration {
+
+        long? AreaId { get; }
+    }
+}

@@ -1,0 +1,37 @@
+using BradaRio.Shared.Api;
+using MediatR;
+using Newtonsoft.Json.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DraftingService.Commands
+{
+    public class PostBatchUpdateNotification : INotification
+    {
+        public PostBatchUpdateNotification()
+        {
+        }
+
+        public PostBatchUpdateNotification(JArray payload)
+        {
+            Payload = payload;
+        }
+
+        public JArray Payload { get; set; }
+    }
+
+    public class PostBatchUpdateNotificationHandler : INotificationHandler<PostBatchUpdateNotification>
+    {
+        private readonly IFarmNetworkApiClient _farmNetworkApiClient;
+
+        public PostBatchUpdateNotificationHandler(IFarmNetworkApiClient farmNetworkApiClient)
+        {
+            _farmNetworkApiClient = farmNetworkApiClient;
+        }
+
+        public async Task Handle(PostBatchUpdateNotification notification, CancellationToken cancellationToken)
+        {
+            await _farmNetworkApiClient.PostBatchUpdate(notification.Payload).ConfigureAwait(false);
+        }
+    }
+}

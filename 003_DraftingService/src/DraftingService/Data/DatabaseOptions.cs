@@ -1,0 +1,5 @@
+namespace DraftingService.Data {
+    public class DatabaseOptions {
+        public string ConnectionString { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DraftingService.Data {
+    public interface ISettingsRepository {
+        T GetSetting<T>(string key, T defaultValue = default);
+        void SetSetting<T>(string key, T value);
+    }
+}

@@ -1,0 +1,16 @@
+using Refit;
+using DraftingService.Models;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace DraftingService.Utils {
+    public interface IDraftingApiClient {
+        [Get("/bradario/private/drafting/commands")]
+        [Headers("Api-Version: 1")]
+        Task<DraftingCommandDto[]> GetDraftingCommands([Query(CollectionFormat.Multi)] ICollection<long> scheduleIds);
+
+        [Get("/bradario/private/drafting/data")]
+        [Headers("Api-Version: 1")]
+        Task<DraftingDataDto> GetDraftingData();
+    }
+}

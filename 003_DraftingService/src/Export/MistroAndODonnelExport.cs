@@ -1,0 +1,135 @@
+using BradaRio.Shared.Api.Models;
+using BradaRio.Shared.Services;
+using DraftingService.Services;
+using DraftingService.Shared.Export;
+using Microsoft.Extensions.Options;
+using DraftingService.Utils;
+using Microsoft.Extensions.Logging;
+using System;
+using BradaRio.Shared.Database;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.IO;
+using BradaRio.Shared.Commands;
+using BradaRio.Shared.Utils;
+using LiteDB;
+
+namespace DraftingService.Export
+{
+    public class MistroAndODonnelBaseExport<TExportConfiguration> : BaseExport<TExportConfiguration, BaseExportDirectionConfiguration> where TExportConfiguration : ODonnelAndMistroBaseExportConfiguration
+    {
+        private readonly ILogger<MistroAndODonnelBaseExport<TExportConfiguration>> _logger;
+        private readonly IDraftingDataService _draftingDataService;
+        public MistroAndODonnelBaseExport(IDraftingDataService draftingDataService, 
+            IDateTimeOffsetProvider dateTimeOffsetProvider, ScopedMediatorProxy scopedMediatorProxy, IOptions<DraftingServiceOptions> options,
+            IDatabase database, ILogger<MistroAndODonnelBaseExport<TExportConfiguration>> logger) : base(draftingDataService, dateTimeOffsetProvider, scopedMediatorProxy, options, database, logger)
+        {
+            _logger = logger;
+            this._draftingDataService = draftingDataService;
+        }
+
+        protected override Task BeginSendCommandsToDirection()
+        {
+            return base.BeginSendCommandsToDirection();
+        }
+
+        protected override async Task SendCommandsToDirection(
+            long timeId,
+            BaseExportDirectionConfiguration direction,
+            ICollection<DraftingCommandDto> commands)
+        {            
+            var filename = "BradarioDraftingExport.csv";
+            var filePath = Path.Combine(Configuration.ExportFolder, filename);
+            var allCommandsForThisDirection = AllCommandsPerDirection.Where(ac => ac.Item1 == direction).ToList();
+
+            try
+            {
+                if (!Directory.Exists(Configuration.ExportFolder))
+                {
+                    _logger.LogInformation($"Export directory {Configuration.ExportFolder} does not exist, creating it");
+                    Directory.CreateDirectory(Configuration.ExportFolder);
+                }
+                var draftableAnimalNumbers = new List<int>();
+                if (Configuration.OncePerAlertEnabled)
+                {
+                    if (File.Exists(filePath))
+                    {
+                        using (var fileStream = File.OpenRead(filePath))
+                        using (var reader = new StreamReader(fileStream))
+                        {
+                            var previousAnimalNumbers = new List<int>();
+                            string line;
+                            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                            {
+                                if (line.Contains("LatestAlertDate")) continue;
+                                var fields = line.Split(',');
+                                if (fields.Length < 3) continue;
+                                var AnimalNumberText = fields[2];
+                                if (int.TryParse(AnimalNumberText, out var AnimalNumber))
+                                {
+                                    previousAnimalNumbers.Add(AnimalNumber);
+                                }
+                            }
+
+                            previousAnimalNumbers = previousAnimalNumbers.Distinct().ToList();
+
+                            var state = DraftingStateCollection.FindById(Configuration.Id);
+                            if (state != null)
+                            {
+                                var newAnimalNumbersThatShouldBeDrafted = previousAnimalNumbers.Where(animalNumber =>
+                                {
+                                    var thisEntry = state.Entries.Where(entry => entry.CowAnimalNumber == animalNumber).MaxByOrDefault(entry => entry.AlertStart); // We only care about the latest AlertStart for this animal
+                                    if (thisEntry == null) return false;
+
+                                    // if entry not in all the commands for this direction:
+                                    if (!allCommandsForThisDirection.Any(ac => ac.Item2.Any(c => 
+                                        c.CowId == thisEntry.CowId && 
+                                        (c.AlertStart != null && c.AlertStart == thisEntry.AlertStart))))
+                                    {
+                                        return false; // then this entry was not sent to this direction
+                                    }
+
+                                    return true;
+                                });
+                                draftableAnimalNumbers.AddRange(newAnimalNumbersThatShouldBeDrafted);
+                            }
+                        }
+                    }
+                }
+
+                draftableAnimalNumbers.AddRange(commands.Where(c => c.CowAnimalNumber.HasValue).Select(c => c.CowAnimalNumber.Value));
+                
+                var directionHex = direction.AreaId ?? 0;
+                var directionName = GetDirectionName(directionHex);
+                draftableAnimalNumbers = draftableAnimalNumbers.Distinct().ToList();
+
+                await WriteFile(commands, filePath, directionName).ConfigureAwait(true);
+
+            }
+            catch (Exception)
+            {
+                _logger.LogError($"Could not write export file {filePath}");
+            }
+        }
+
+        private static async Task WriteFile(ICollection<DraftingCommandDto> DirectionsCows, string filePath, string DirectionName)
+        {
+            using (var fileStream = File.Open(filePath, FileMode.Create)) // We are overwriting so Create instead of OpenOrCreate is correct
+            using (var writer = new StreamWriter(fileStream))
+            {
+                await writer.WriteLineAsync("AnimalNumber,Direction,Reason").ConfigureAwait(false);
+                foreach (var c in DirectionsCows)
+                {
+                    await writer.WriteLineAsync($"{c.CowAnimalNumber},{DirectionName},{c.ScheduleName}").ConfigureAwait(false);
+                }
+                await writer.FlushAsync().ConfigureAwait(false);
+            }
+        }
+
+        protected override Task EndSendCommandsToDirection(Exception endedWithException = null)
+        {
+            return base.EndSendCommandsToDirection(endedWithException);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using BradaRio.Shared.Api.Models;
+using BradaRio.Shared.Commands;
+using BradaRio.Shared.Database;
+using BradaRio.Shared.Services;
+using DraftingService.Services;
+using DraftingService.Shared.Export;
+using DraftingService.Utils;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace DraftingService.Export
+{
+    public class MistroExport : MistroAndODonnelBaseExport<MistroExportConfiguration>
+    {
+        public MistroExport(IDraftingDataService draftingDataService, IDateTimeOffsetProvider dateTimeOffsetProvider, ScopedMediatorProxy scopedMediatorProxy, IOptions<DraftingServiceOptions> options, 
+            IDatabase database, ILogger<MistroExport> logger) : 
+            base(draftingDataService, dateTimeOffsetProvider, scopedMediatorProxy, options, database, logger)
+        {
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using BradaRio.Shared.Api.Models;
+using BradaRio.Shared.Commands;
+using BradaRio.Shared.Database;
+using BradaRio.Shared.Services;
+using DraftingService.Services;
+using DraftingService.Shared.Export;
+using DraftingService.Utils;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace DraftingService.Export
+{
+    public class ProtrackG2Export : ProtrackLegacyBaseExport<ProtrackG2ExportConfiguration>
+    {
+        public ProtrackG2Export(IDraftingDataService draftingDataService, IDateTimeOffsetProvider dateTimeOffsetProvider, ScopedMediatorProxy scopedMediatorProxy, IOptions<DraftingServiceOptions> options,
+               IDatabase database, ILogger<ProtrackG2Export> logger) :
+            base(draftingDataService, dateTimeOffsetProvider, scopedMediatorProxy, options, database, logger)
+        {
+        }
+    }
+}
