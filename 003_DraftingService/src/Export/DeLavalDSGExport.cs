@@ -1,14 +1,13 @@
 using Ganss.Excel;
 using DraftingService.Shared.Export;
 using BradaRio.Shared.Api.Models;
-using BradaRio.Shared.Services;
 using DraftingService.Services;
 using BradaRio.Shared.Commands;
 using Microsoft.Extensions.Options;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
 using System;
-using BradaRio.Shared.Database;
+using DraftingService.Data;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using BradaRio.Shared.Api.Models;
-using BradaRio.Shared.Services;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using BradaRio.Shared.Commands;
@@ -7,7 +6,7 @@ using Microsoft.Extensions.Options;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
 using System;
-using BradaRio.Shared.Database;
+using DraftingService.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.IO;

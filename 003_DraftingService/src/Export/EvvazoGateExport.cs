@@ -4,8 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using BradaRio.Shared.Api.Models;
 using BradaRio.Shared.Commands;
-using BradaRio.Shared.Database;
-using BradaRio.Shared.Services;
+using DraftingService.Data;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using DraftingService.Utils;
@@ -31,7 +30,7 @@ namespace DraftingService.Export
             _logger = logger;
         }
 
-        public override (DateTimeOffset MinExportMoment, long limit)? NextExportMoment
+        public override (DateTimeOffset nextMoment, long timeId)? NextExportMoment
         {
             get
             {

@@ -1,12 +1,11 @@
 using BradaRio.Shared.Api.Models;
-using BradaRio.Shared.Services;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using Microsoft.Extensions.Options;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
 using System;
-using BradaRio.Shared.Database;
+using DraftingService.Data;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using BradaRio.Shared.Api.Models;
 using BradaRio.Shared.Commands;
-using BradaRio.Shared.Database;
-using BradaRio.Shared.Services;
+using DraftingService.Data;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using DraftingService.Utils;

@@ -1,12 +1,11 @@
 using BradaRio.Shared.Api.Models;
 using DraftingService.Shared.Export;
-using BradaRio.Shared.Services;
 using DraftingService.Services;
 using BradaRio.Shared.Commands;
 using Microsoft.Extensions.Options;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
-using BradaRio.Shared.Database;
+using DraftingService.Data;
 using BradaRio.Shared.Utils;
 using LiteDB;
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DraftingService.Handlers;
 using DraftingService.Services;
-using DraftingService.Shared.DraftingServiceUpdater;
 using DraftingService.Utils;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -1,8 +1,8 @@
 using BradaRio.Shared.Api;
 using BradaRio.Shared.Grpc;
 using CoreService.Abstractions;
-using CoreService.Grpc.AuthenticationService;
-using CoreService.Grpc.ProxySettingsService;
+using static CoreService.Grpc.AuthenticationService;
+using static CoreService.Grpc.ProxySettingsService;
 using Microsoft.Extensions.DependencyInjection;
 using Refit;
 using System;

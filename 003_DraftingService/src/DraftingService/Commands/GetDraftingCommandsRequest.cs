@@ -1,4 +1,4 @@
-using BradaRio.Shared.Api;
+using DraftingService.Utils;
 using BradaRio.Shared.Api.Models;
 using MediatR;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using BradaRio.Shared.Api;
+using DraftingService.Utils;
 using MediatR;
 using Newtonsoft.Json.Linq;
 using System.Threading;
@@ -22,9 +22,9 @@ namespace DraftingService.Commands
 
     public class PostBatchUpdateNotificationHandler : INotificationHandler<PostBatchUpdateNotification>
     {
-        private readonly IFarmNetworkApiClient _farmNetworkApiClient;
+        private readonly IUpdateApiClient _farmNetworkApiClient;
 
-        public PostBatchUpdateNotificationHandler(IFarmNetworkApiClient farmNetworkApiClient)
+        public PostBatchUpdateNotificationHandler(IUpdateApiClient farmNetworkApiClient)
         {
             _farmNetworkApiClient = farmNetworkApiClient;
         }

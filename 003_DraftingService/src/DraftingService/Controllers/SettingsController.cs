@@ -1,4 +1,4 @@
-using BradaRio.Shared.Database;
+using DraftingService.Data;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 

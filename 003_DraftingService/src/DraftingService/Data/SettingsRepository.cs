@@ -1,4 +1,5 @@
 using LiteDB;
+using System.Linq;
 
 namespace DraftingService.Data {
 
@@ -29,6 +30,14 @@ namespace DraftingService.Data {
             };
 
             _collection.Upsert(document);
+        }
+
+        public System.Collections.Generic.IEnumerable<string> GetKeys() {
+            return _collection.FindAll().Select(document => document["_id"].AsString).ToList();
+        }
+
+        public object GetSetting(string key) {
+            return GetSetting<object>(key);
         }
     }
 }

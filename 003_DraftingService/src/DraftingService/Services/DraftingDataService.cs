@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CoreService.Abstractions;
 using BradaRio.Shared.Api.Models;
 using BradaRio.Shared.Commands;
-using BradaRio.Shared.Services;
 using DraftingService.Commands;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
@@ -36,7 +35,7 @@ namespace DraftingService.Services
             _options = options;
 
             Observable.Merge(
-                    _authenticationService.UserIsLoggedIn.Select(_ => Unit.Default),
+                    _authenticationService.IsUserLoggedIn.Select(_ => Unit.Default),
                     Observable
                         .Interval(_options.Value.DataRefreshInterval, schedulerProvider.Default)
                         .Select(_ => Unit.Default)
@@ -49,7 +48,7 @@ namespace DraftingService.Services
         {
             try
             {
-                var loggedIn = await _authenticationService.UserIsLoggedIn.FirstAsync();
+                var loggedIn = await _authenticationService.IsUserLoggedIn.FirstAsync();
                 if (loggedIn)
                 {
                     DraftingData = await _scopedMediatorProxy.Send(new GetDraftingDataRequest()).ConfigureAwait(false);

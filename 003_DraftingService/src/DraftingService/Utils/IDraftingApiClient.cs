@@ -1,5 +1,5 @@
 using Refit;
-using DraftingService.Models;
+using BradaRio.Shared.Api.Models;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -12,5 +12,9 @@ namespace DraftingService.Utils {
         [Get("/bradario/private/drafting/data")]
         [Headers("Api-Version: 1")]
         Task<DraftingDataDto> GetDraftingData();
+
+        [Post("/bradario/private/drafting/history")]
+        [Headers("Api-Version: 1")]
+        Task PostDraftingHistory(DraftingHistoriesDto histories);
     }
 }

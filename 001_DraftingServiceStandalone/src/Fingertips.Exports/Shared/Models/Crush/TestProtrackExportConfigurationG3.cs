@@ -19,7 +19,7 @@ namespace DraftingService.Shared.Export {
     }
 
     public enum ProtrackG3MilkingSession {
-        AM, PM, MD
+        AM, PM, MD, Both
     }
 
     public class ProtrackG3ExportTimeConfiguration {

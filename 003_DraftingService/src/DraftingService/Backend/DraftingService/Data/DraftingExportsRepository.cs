@@ -1,4 +1,3 @@
-using CowManager.Shared.Database;
 using DraftingService.Shared.Export;
 using DraftingService.Utils;
 using LiteDB;

@@ -1,10 +1,9 @@
 using DraftingService.Export;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
-using CowManager.Shared.Api.Models;
-using CowManager.Shared.Commands;
-using CowManager.Shared.Database;
-using CowManager.Shared.Services;
+using BradaRio.Shared.Api.Models;
+using BradaRio.Shared.Commands;
+using DraftingService.Data;
 using DraftingService.Utils;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -1,8 +1,7 @@
-using CowManager.Shared.Api.Models;
-using CowManager.Shared.Commands;
-using CowManager.Shared.Database;
-using CowManager.Shared.Services;
-using CowManager.Shared.Utils;
+using BradaRio.Shared.Api.Models;
+using BradaRio.Shared.Commands;
+using DraftingService.Data;
+using BradaRio.Shared.Utils;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using DraftingService.Utils;

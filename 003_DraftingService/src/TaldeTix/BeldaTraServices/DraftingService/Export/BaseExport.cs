@@ -23,18 +23,18 @@ namespace DraftingService.Export
         where TExportDirectionConfiguration : IExportDirectionConfiguration
     {
         private readonly IDraftingDataService _draftingDataService;
-        private readonly BradaRio.Shared.Services.IDateTimeOffsetProvider _dateTimeOffsetProvider;
+        private readonly DraftingService.Services.IDateTimeOffsetProvider _dateTimeOffsetProvider;
         private readonly ScopedMediatorProxy _scopedMediatorProxy;
         private readonly IOptions<DraftingServiceOptions> _options;
-        private readonly BradaRio.Shared.Database.IDatabase _database;
+        private readonly DraftingService.Data.IDatabase _database;
         private readonly ILogger<BaseExport<TExportConfiguration, TExportDirectionConfiguration>> _logger;
 
         protected BaseExport(
             IDraftingDataService draftingDataService,
-            BradaRio.Shared.Services.IDateTimeOffsetProvider dateTimeOffsetProvider,
+            DraftingService.Services.IDateTimeOffsetProvider dateTimeOffsetProvider,
             BradaRio.Shared.Commands.ScopedMediatorProxy scopedMediatorProxy,
             IOptions<DraftingServiceOptions> options,
-            BradaRio.Shared.Database.IDatabase database,
+            DraftingService.Data.IDatabase database,
             ILogger<BaseExport<TExportConfiguration, TExportDirectionConfiguration>> logger
         )
         {
@@ -121,7 +121,7 @@ namespace DraftingService.Export
                 .OrderBy(period => period.Start);
         }
 
-        public virtual (DateTimeOffset At, long TimeId)? NextExportMoment
+        public virtual (DateTimeOffset nextMoment, long timeId)? NextExportMoment
         {
             get
             {
@@ -275,9 +275,7 @@ namespace DraftingService.Export
 
         private IEnumerable<(TExportDirectionConfiguration Direction, DraftingCommandDto[] Commands)> FilterCommands(List<(TExportDirectionConfiguration Direction, DraftingCommandDto[] Commands)> commandsPerDirection)
         {
-            var state = _database.GetCollection<DraftingState>("DraftingState")
-                .FindAll()
-                .SingleOrDefault();
+            var state = DraftingStateCollection.FindById(Configuration.Id);
 
             foreach (var commandsOfDirection in commandsPerDirection)
             {
@@ -296,6 +294,11 @@ namespace DraftingService.Export
                         .ToArray()
                 );
             }
+        }
+
+        public void NotifyDelete()
+        {
+            DraftingStateCollection.Delete(Configuration.Id);
         }
 
         protected ILiteCollection<DraftingState> DraftingStateCollection => _database.GetCollection<DraftingState>("DraftingState");
@@ -344,7 +347,7 @@ namespace DraftingService.Export
         {
             var directionIndex = Configuration.Directions.IndexOf(direction);
 
-            var state = DraftingStateCollection.FindAll().SingleOrDefault() ?? new DraftingState();
+            var state = DraftingStateCollection.FindById(Configuration.Id) ?? new DraftingState { Id = Configuration.Id };
 
             // Expire anything older than one hour
             var expireBefore = _dateTimeOffsetProvider.UtcNow.Subtract(TimeSpan.FromMinutes(60));

@@ -15,6 +15,9 @@ namespace CoreService.Client
         [Post("/auth/login")]
         Task PostLogin(AuthLoginDto dto);
         
+        [Delete("/auth/login")]
+        Task DeleteLogin();
+
         [Get("/auth/token")]
         Task<TokenDto> GetToken();
     }

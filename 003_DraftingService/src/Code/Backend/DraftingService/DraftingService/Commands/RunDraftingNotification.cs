@@ -1,7 +1,6 @@
-using BradaRio.Shared.Api;
+using DraftingService.Utils;
 using BradaRio.Shared.Api.Models;
-using BradaRio.Shared.Database;
-using BradaRio.Shared.Services;
+using DraftingService.Data;
 using DraftingService.Export;
 using DraftingService.Services;
 using LiteDB;

@@ -1,6 +1,5 @@
 using DraftingService.Export;
 using DraftingService.Shared.Export;
-using MediatR;
 using System;
 using System.Collections.Generic;
 using System.Reactive;

@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace DraftingService.Hubs
+{
+    public class UptimeHub : Hub
+    {
+    }
+}

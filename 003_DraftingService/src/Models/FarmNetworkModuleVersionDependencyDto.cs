@@ -1,0 +1,10 @@
+using NuGet.Versioning;
+
+namespace DraftingService.Models
+{
+    public class FarmNetworkModuleVersionDependencyDto
+    {
+        public long ModuleId { get; set; }
+        public VersionRange Version { get; set; }
+    }
+}
