@@ -34,6 +34,7 @@ namespace DraftingService.Tests
         public async Task DisposeAsync()
         {
             await App.DisposeAsync();
+            Directory.Delete(DraftingServiceFactory.Root, true);
         }
 
         /// <summary>What was posted to a path of the cloud API or a gate.</summary>
@@ -64,9 +65,11 @@ namespace DraftingService.Tests
     {
         public DraftingServiceFactory(string folder = null, Action<IServiceCollection> configureServices = null)
         {
-            Folder = folder ?? Directory.CreateTempSubdirectory("draftingservice").FullName;
+            Folder = folder ?? Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
             ConfigureServices = configureServices;
         }
+
+        public static string Root { get; } = Directory.CreateTempSubdirectory("draftingservice-tests").FullName;
 
         public string Folder { get; }
         public FixedClock Clock { get; } = new FixedClock(new DateTimeOffset(DateTime.Today.AddHours(12)));
