@@ -7,7 +7,8 @@ namespace DraftingService.Services {
     /// </summary>
     public class InstalledModulesProvider : IInstalledModulesProvider {
         public IEnumerable<(string ModuleName, NuGetVersion ModuleVersion)> GetInstalledModules() {
-            yield return ("DraftingService", new NuGetVersion(typeof(InstalledModulesProvider).Assembly.GetName().Version));
+            var version = typeof(InstalledModulesProvider).Assembly.GetName().Version;
+            yield return ("DraftingService", new NuGetVersion(version.Major, version.Minor, version.Build, version.Revision));
         }
     }
 }
