@@ -1,3 +1,4 @@
+// Part of the stand-in for CoreService (see StandInsProgram.cs): its two gRPC services.
 using System;
 using System.Threading.Channels;
 using System.Threading.Tasks;

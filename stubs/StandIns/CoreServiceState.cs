@@ -1,3 +1,4 @@
+// Part of the stand-in for CoreService (see StandInsProgram.cs): its state in memory and its SignalR hub.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using DraftingService.Data;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -39,6 +41,8 @@ namespace DraftingService.Tests
             var posted = await factory.PostJson("/api/drafting/exports/configurations", Configuration("DummyExport", id, factory.Folder));
             Assert.True(await Eventually.True(async () => (await Exports(factory)).Single()["lastExportMoment"].Type == JTokenType.Date));
             var export = (await Exports(factory)).Single();
+            var state = factory.Services.GetRequiredService<IDatabase>().GetCollection("DraftingState");
+            Assert.NotNull(state.FindById(id));
             var deleted = await client.DeleteAsync($"/api/drafting/exports/configurations/{id}");
             var deletedAgain = await client.DeleteAsync($"/api/drafting/exports/configurations/{id}");
 
@@ -46,6 +50,7 @@ namespace DraftingService.Tests
             Assert.Equal(factory.Folder, (string)export["configuration"]["exportFolder"]);
             Assert.Equal(export["lastExportMoment"].ToObject<DateTimeOffset>().AddMinutes(5), export["nextExportMoment"].ToObject<DateTimeOffset>());
             Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
+            Assert.Equal(0, state.Count());
             Assert.Equal(HttpStatusCode.NotFound, deletedAgain.StatusCode);
             Assert.Empty(await Exports(factory));
         }

@@ -65,11 +65,17 @@ namespace DraftingService.Tests
     {
         public DraftingServiceFactory(string folder = null, Action<IServiceCollection> configureServices = null)
         {
-            Folder = folder ?? Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+            Folder = folder ?? NewFolder();
             ConfigureServices = configureServices;
         }
 
         public static string Root { get; } = Directory.CreateTempSubdirectory("draftingservice-tests").FullName;
+
+        /// <summary>A new folder under <see cref="Root"/>, which goes when the tests end.</summary>
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+        }
 
         public string Folder { get; }
         public FixedClock Clock { get; } = new FixedClock(new DateTimeOffset(DateTime.Today.AddHours(12)));

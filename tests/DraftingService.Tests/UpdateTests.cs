@@ -136,7 +136,7 @@ namespace DraftingService.Tests
             cloud.Installed.Add(new FarmNetworkInstalledModuleDto { ModuleId = 1, CurrentVersion = NuGetVersion.Parse("1.0.0"), TargetVersion = NuGetVersion.Parse("1.1.0") });
             var modules = new Modules();
             modules.Installed.Add(("DraftingService", NuGetVersion.Parse("1.0.0")));
-            var options = Options.Create(new DraftingServiceOptions { UpdaterFileLocation = Directory.CreateTempSubdirectory("updates").FullName });
+            var options = Options.Create(new DraftingServiceOptions { UpdaterFileLocation = DraftingServiceFactory.NewFolder() });
             var handler = new FarmNetworkUpdateHandler(NullLogger<FarmNetworkUpdateHandler>.Instance, cloud, modules, new Downloads(), options);
             return (handler, cloud, modules);
         }
@@ -171,7 +171,7 @@ namespace DraftingService.Tests
         public async Task Failed_update_is_published_with_its_error(string md5, string msiexec, UpdateErrors error)
         {
             var (handler, cloud, _) = Farm(md5);
-            var bin = Directory.CreateTempSubdirectory("bin").FullName;
+            var bin = DraftingServiceFactory.NewFolder();
             var installer = Path.Combine(bin, "msiexec.exe");
             File.WriteAllText(installer, "#!/bin/sh\n" + msiexec + "\n");
             File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
