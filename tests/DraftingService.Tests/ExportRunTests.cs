@@ -70,11 +70,13 @@ namespace DraftingService.Tests
             string[] Files() => Directory.GetFiles(factory.Folder, "DummyExport_*.csv").OrderBy(f => f).ToArray();
             var history = factory.Services.GetRequiredService<IDatabase>().GetCollection("DraftingHistory");
 
-            Assert.True(await Eventually.True(() => Files().Length == 2 && history.Count() == 0));
+            // the run is over once its moment is set (files written, history recorded) and the history is posted
+            Assert.True(await Eventually.True(async () => await Exported(factory) && history.Count() == 0));
+            Assert.Equal(2, Files().Length);
             Assert.Contains("Heat,5001,501,", File.ReadAllText(Files()[0]));
             Assert.Contains("Health,5003,503,", File.ReadAllText(Files()[1]));
             Assert.Contains(_standIns.Kept("/bradario/private/drafting/history"), h => h.ToJsonString().Contains("[5001,5002]"));
-            Assert.Contains(_standIns.Kept("/bradario/private/farmnetwork/installedmodules/batchupdate").Skip(metricsBefore), m => (int)m[0]["data"]["totalNrCowsDrafted"] == 3);
+            Assert.Contains(_standIns.Kept("/bradario/private/farmnetwork/installedmodules/batchupdate").Skip(metricsBefore), m => m.AsArray().Any(e => (int?)e["data"]?["totalNrCowsDrafted"] == 3));
 
             // past the cooldown the export runs again: the alerts already sent are left out
             await Task.Delay(1100);
@@ -93,7 +95,8 @@ namespace DraftingService.Tests
             using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["left"] = Area(1) });
             var file = Path.Combine(factory.Folder, "BradarioDraftingExport.csv");
 
-            Assert.True(await Eventually.True(() => File.Exists(file) && File.ReadAllText(file).Contains("502,Left pen,Heat")));
+            Assert.True(await Eventually.True(() => Exported(factory)));
+            Assert.Contains("502,Left pen,Heat", File.ReadAllText(file));
             Assert.StartsWith("AnimalNumber,Direction,Reason", File.ReadAllText(file));
         }
 
@@ -105,7 +108,8 @@ namespace DraftingService.Tests
             using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["left"] = Area(2) });
             var file = Path.Combine(factory.Folder, "Heatdetect.txt");
 
-            Assert.True(await Eventually.True(() => File.Exists(file) && File.ReadAllText(file).Contains("||503||")));
+            Assert.True(await Eventually.True(() => Exported(factory)));
+            Assert.Contains("||503||", File.ReadAllText(file));
             Assert.StartsWith("LatestAlertDate|LatestAlertTime|animalnumber|alertlevel|alertduration", File.ReadAllText(file));
         }
 

@@ -66,8 +66,7 @@ namespace DraftingService.Tests
                 factory.CreateClient();
                 var log = Path.Combine(factory.Folder, "DraftingService-1.1.0.log");
 
-                Assert.True(await Eventually.True(() => File.Exists(log)));
-                Assert.Contains($"/i {Path.Combine(factory.Folder, "DraftingService-1.1.0.msi")} /qn", File.ReadAllText(log));
+                Assert.True(await Eventually.True(() => File.Exists(log) && File.ReadAllText(log).Contains($"/i {Path.Combine(factory.Folder, "DraftingService-1.1.0.msi")} /qn")));
                 Assert.True(await Eventually.True(() => _standIns.Kept(path).Skip(before).Count(p => p.ToJsonString() == "[{\"moduleId\":1,\"currentVersion\":\"1.0.0\"}]") >= 2));
             });
         }
