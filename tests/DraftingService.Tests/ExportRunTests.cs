@@ -9,6 +9,7 @@ using BradaRio.Shared.Commands;
 using DraftingService.Commands;
 using DraftingService.Data;
 using DraftingService.Utils;
+using LiteDB;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Refit;
@@ -27,10 +28,10 @@ namespace DraftingService.Tests
         }
 
         /// <summary>A DraftingService logged in, with its drafting data loaded and the configuration posted.</summary>
-        private async Task<DraftingServiceFactory> StartWith(JObject configuration, Action<IServiceCollection> configureServices = null)
+        private async Task<DraftingServiceFactory> StartWith(JObject configuration, Action<IServiceCollection> configureServices = null, string folder = null)
         {
             await _standIns.CoreService.Login("farmer", "42");
-            var factory = new DraftingServiceFactory(configureServices: configureServices);
+            var factory = new DraftingServiceFactory(folder, configureServices);
             var client = factory.CreateClient();
             Assert.True(await Eventually.True(async () => (await client.GetAsync("/api/drafting/areas")).IsSuccessStatusCode));
             configuration["id"] = Guid.NewGuid();
@@ -43,6 +44,13 @@ namespace DraftingService.Tests
         {
             var exports = JArray.Parse(await factory.CreateClient().GetStringAsync("/api/drafting/exports"));
             return exports.Single()["lastExportMoment"].Type == JTokenType.Date;
+        }
+
+        /// <summary>A run past the cooldown, over before it returns.</summary>
+        private static Task RunAgain(DraftingServiceFactory factory)
+        {
+            factory.Clock.Now = factory.Clock.Now.AddMinutes(10);
+            return factory.Services.GetRequiredService<ScopedMediatorProxy>().Publish(new RunDraftingNotification());
         }
 
         private static JObject Area(int areaId) => new JObject { ["areaId"] = areaId };
@@ -80,8 +88,7 @@ namespace DraftingService.Tests
 
             // past the cooldown the export runs again: the alerts already sent are left out
             await Task.Delay(1100);
-            factory.Clock.Now = factory.Clock.Now.AddMinutes(10);
-            await factory.Services.GetRequiredService<ScopedMediatorProxy>().Publish(new RunDraftingNotification());
+            await RunAgain(factory);
 
             Assert.Equal(4, Files().Length);
             Assert.Equal("ScheduleName,CowId,CowAnimalNumber,AlertStart", File.ReadAllText(Files()[3]).Trim());
@@ -92,12 +99,17 @@ namespace DraftingService.Tests
         [InlineData("ODonnelExport")]
         public async Task Mistro_and_ODonnel_write_BradarioDraftingExport_csv(string exportType)
         {
-            using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["left"] = Area(1) });
+            using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["oncePerAlertEnabled"] = true, ["left"] = Area(1) });
             var file = Path.Combine(factory.Folder, "BradarioDraftingExport.csv");
 
             Assert.True(await Eventually.True(() => Exported(factory)));
             Assert.Contains("502,Left pen,Heat", File.ReadAllText(file));
             Assert.StartsWith("AnimalNumber,Direction,Reason", File.ReadAllText(file));
+
+            // the next run sends no alert twice, yet the file it overwrites keeps the cows whose alerts are still on
+            await RunAgain(factory);
+            Assert.Contains("501,Left pen,Heat", File.ReadAllText(file));
+            Assert.Contains("502,Left pen,Heat", File.ReadAllText(file));
         }
 
         [Theory]
@@ -105,12 +117,16 @@ namespace DraftingService.Tests
         [InlineData("ProtrackG2Export")]
         public async Task ProtrackG1_and_G2_write_Heatdetect_txt(string exportType)
         {
-            using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["left"] = Area(2) });
+            using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["oncePerAlertEnabled"] = true, ["left"] = Area(2) });
             var file = Path.Combine(factory.Folder, "Heatdetect.txt");
 
             Assert.True(await Eventually.True(() => Exported(factory)));
             Assert.Contains("||503||", File.ReadAllText(file));
             Assert.StartsWith("LatestAlertDate|LatestAlertTime|animalnumber|alertlevel|alertduration", File.ReadAllText(file));
+
+            // the next run sends no alert twice, yet the file it overwrites keeps the cow whose alert is still on
+            await RunAgain(factory);
+            Assert.Contains("||503||", File.ReadAllText(file));
         }
 
         [Fact]
@@ -131,6 +147,15 @@ namespace DraftingService.Tests
             }
 
             configuration["times"] = new JArray(new JObject { ["timeId"] = 100, ["milkingSession"] = "PM" });
+            var refusing = (JObject)configuration.DeepClone();
+            refusing["draftScheduleApiEndpoint"] = "http://localhost:5000/drafting/api/refused/";
+            using (var refused = await StartWith(refusing))
+            {
+                // a schedule the gate refuses is not recorded as sent
+                Assert.True(await Eventually.True(() => Exported(refused)));
+                Assert.Equal(0, refused.Services.GetRequiredService<IDatabase>().GetCollection("DraftingState").Count());
+            }
+
             using var factory = await StartWith(configuration);
 
             Assert.True(await Eventually.True(() => _standIns.Kept(gate).Length > before));
@@ -162,6 +187,21 @@ namespace DraftingService.Tests
             await Task.Delay(200);
             var history = factory.Services.GetRequiredService<IDatabase>().GetCollection("DraftingHistory");
             Assert.Equal(10, (long)history.FindAll().Single()["scheduleId"]);
+        }
+
+        [Fact]
+        public async Task An_upload_deletes_only_the_history_it_sent()
+        {
+            var folder = DraftingServiceFactory.NewFolder();
+            using (var database = new LiteDatabase($"Filename={Path.Combine(folder, "drafting.db")}"))
+            {
+                database.GetCollection("DraftingHistory").Insert(new BsonDocument { ["_dataVerson"] = 2 });
+            }
+            using var factory = await StartWith(new JObject { ["exportType"] = "DummyExport", ["directions"] = new JArray(Area(1)) }, folder: folder);
+            var history = factory.Services.GetRequiredService<IDatabase>().GetCollection("DraftingHistory");
+
+            Assert.True(await Eventually.True(async () => await Exported(factory) && history.Count() == 1));
+            Assert.Equal(2, (int)history.FindAll().Single()["_dataVerson"]);
         }
 
         private class RefusingHistoryApiClient : IDraftingApiClient

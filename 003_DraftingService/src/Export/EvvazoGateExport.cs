@@ -55,7 +55,7 @@ namespace DraftingService.Export
             _logger.LogInformation("With content: " + jsonObject);
             using var httpContent = new StringContent(jsonObject);
             httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var _ = await httpClient.PostAsync("http://" + Configuration.IpAddress + ":5000/draftingserviceExport", httpContent).ConfigureAwait(false);
+            using var _ = (await httpClient.PostAsync("http://" + Configuration.IpAddress + ":5000/draftingserviceExport", httpContent).ConfigureAwait(false)).EnsureSuccessStatusCode();
             await base.EndSendCommandsToDirection(endedWithException).ConfigureAwait(false);
         }
         

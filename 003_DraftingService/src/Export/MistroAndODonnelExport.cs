@@ -64,7 +64,7 @@ namespace DraftingService.Export
                                 if (line.Contains("LatestAlertDate")) continue;
                                 var fields = line.Split(',');
                                 if (fields.Length < 3) continue;
-                                var AnimalNumberText = fields[2];
+                                var AnimalNumberText = fields[0];
                                 if (int.TryParse(AnimalNumberText, out var AnimalNumber))
                                 {
                                     previousAnimalNumbers.Add(AnimalNumber);
@@ -103,7 +103,7 @@ namespace DraftingService.Export
                 var directionName = GetDirectionName(directionHex);
                 draftableAnimalNumbers = draftableAnimalNumbers.Distinct().ToList();
 
-                await WriteFile(commands, filePath, directionName).ConfigureAwait(true);
+                await WriteFile(allCommandsForThisDirection.SelectMany(ac => ac.Item2).Where(c => c.CowAnimalNumber.HasValue && draftableAnimalNumbers.Contains(c.CowAnimalNumber.Value)).ToList(), filePath, directionName).ConfigureAwait(true);
 
             }
             catch (Exception)

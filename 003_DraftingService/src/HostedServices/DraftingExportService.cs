@@ -70,7 +70,14 @@ namespace DraftingService.HostedServices
                 _logger.LogDebug("Entering run loop");
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    await _scopedMediator.Publish(new RunDraftingNotification()).ConfigureAwait(false);
+                    try
+                    {
+                        await _scopedMediator.Publish(new RunDraftingNotification()).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Drafting run failed with exception");
+                    }
                     _logger.LogDebug("Going to sleep");
                     // either the cooldown expires, we received a cancellation request or the configuration changes
                     var wakeUpReason = await

@@ -32,10 +32,17 @@ namespace DraftingService.HostedServices
                 {
                     var uptime = DateTimeOffset.UtcNow - _startTime;
                     _logger.LogDebug($"Sending 'Tick' with uptime {uptime}");
-                    await _hubContext.Clients.All.SendAsync(nameof(HubMetodNames.Tick), new Tick
+                    try
                     {
-                        Uptime = uptime
-                    });
+                        await _hubContext.Clients.All.SendAsync(nameof(HubMetodNames.Tick), new Tick
+                        {
+                            Uptime = uptime
+                        });
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.LogError(exception, "Sending 'Tick' failed");
+                    }
                     return Unit.Default;
                 }).Subscribe();
             return Task.CompletedTask;

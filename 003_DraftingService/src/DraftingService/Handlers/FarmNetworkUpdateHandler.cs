@@ -165,7 +165,14 @@ namespace DraftingService.Handlers
                 token.Register(() => cts.Cancel()); //Cancel if main cancellation token is cancelled
                 
                 
-                await process.WaitForExitAsync(cts.Token);
+                try
+                {
+                    await process.WaitForExitAsync(cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    // timed out or cancelled: the process has not exited, handled below
+                }
 
                 if (process.HasExited)
                 {

@@ -79,7 +79,7 @@ namespace DraftingService.Export
                 _logger.LogInformation($"With content: {bodyAsString}");
                 var content = new StringContent(bodyAsString);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                await httpClient.PostAsync(Configuration.DraftScheduleApiEndpoint, content).ConfigureAwait(false);
+                (await httpClient.PostAsync(Configuration.DraftScheduleApiEndpoint, content).ConfigureAwait(false)).EnsureSuccessStatusCode();
                 _logger.LogWarning($"Commands for schedule {commandsInSchedule.Value.Count} are exported");
             }
         }

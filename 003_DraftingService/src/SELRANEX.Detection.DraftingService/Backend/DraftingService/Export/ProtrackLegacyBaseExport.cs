@@ -75,7 +75,7 @@ namespace DraftingService.Export
                                 var thisEntry = state.Entries.Where(entry => entry.CowAnimalNumber == animalNumber).MaxByOrDefault(entry => entry.AlertStart);
                                 if (thisEntry == null)
                                     return false;
-                                if (allCommandsForThisDirection.Any(ac => ac.Commands.Any(c => c.CowId == thisEntry.CowId && c.AlertStart == thisEntry.AlertStart)))
+                                if (!allCommandsForThisDirection.Any(ac => ac.Commands.Any(c => c.CowId == thisEntry.CowId && c.AlertStart == thisEntry.AlertStart)))
                                     return false;
                                 return true;
                             });

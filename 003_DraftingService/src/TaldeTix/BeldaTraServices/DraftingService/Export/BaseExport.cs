@@ -368,6 +368,7 @@ namespace DraftingService.Export
                 {
                     AlertStart = command.AlertStart.Value,
                     CowId = command.CowId,
+                    CowAnimalNumber = command.CowAnimalNumber,
                     CommandSentAt = _dateTimeOffsetProvider.Now,
                     DirectionIndex = directionIndex,
                 });

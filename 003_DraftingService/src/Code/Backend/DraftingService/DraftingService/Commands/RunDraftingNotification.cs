@@ -100,7 +100,7 @@ namespace DraftingService.Commands
                     Histories = historiesToSend,
                 }).ConfigureAwait(false);
 
-                foreach (var history in histories)
+                foreach (var history in histories.Where(h => h["_dataVerson"] == 1))
                 {
                     historyCollection.Delete(history["_id"]);
                 }
