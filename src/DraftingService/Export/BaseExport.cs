@@ -1,6 +1,7 @@
 using BradaRio.Shared.Api.Models;
 using BradaRio.Shared.Commands;
 using DraftingService.Commands;
+using DraftingService.Data;
 using DraftingService.Models;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
@@ -23,18 +24,18 @@ namespace DraftingService.Export
         where TExportDirectionConfiguration : IExportDirectionConfiguration
     {
         private readonly IDraftingDataService _draftingDataService;
-        private readonly DraftingService.Services.IDateTimeOffsetProvider _dateTimeOffsetProvider;
+        private readonly IDateTimeOffsetProvider _dateTimeOffsetProvider;
         private readonly ScopedMediatorProxy _scopedMediatorProxy;
         private readonly IOptions<DraftingServiceOptions> _options;
-        private readonly DraftingService.Data.IDatabase _database;
+        private readonly IDatabase _database;
         private readonly ILogger<BaseExport<TExportConfiguration, TExportDirectionConfiguration>> _logger;
 
         protected BaseExport(
             IDraftingDataService draftingDataService,
-            DraftingService.Services.IDateTimeOffsetProvider dateTimeOffsetProvider,
-            BradaRio.Shared.Commands.ScopedMediatorProxy scopedMediatorProxy,
+            IDateTimeOffsetProvider dateTimeOffsetProvider,
+            ScopedMediatorProxy scopedMediatorProxy,
             IOptions<DraftingServiceOptions> options,
-            DraftingService.Data.IDatabase database,
+            IDatabase database,
             ILogger<BaseExport<TExportConfiguration, TExportDirectionConfiguration>> logger
         )
         {
@@ -48,7 +49,7 @@ namespace DraftingService.Export
 
         protected abstract Task SendCommandsToDirection(
             long timeId,
-            TExportDirectionConfiguration Direction,
+            TExportDirectionConfiguration direction,
             ICollection<DraftingCommandDto> commands
         );
 
@@ -144,28 +145,27 @@ namespace DraftingService.Export
         }
 
 
-        public IEnumerable<(TExportDirectionConfiguration InputDirectionConfig, DraftingDataAreaScheduleDto)> SchedulesToExportNow
+        public IEnumerable<(TExportDirectionConfiguration InputDirectionConfig, DraftingDataAreaScheduleDto Schedule)> SchedulesToExportNow
         {
             get
             {
                 var now = _dateTimeOffsetProvider.Now;
                 var exportsLeftForToday = CalculateExportsLeftForToday();
-                var toExport = exportsLeftForToday.Where(d => d.Start <= now).Select(d => (d.Direction, d.Schedule));
-                return toExport;
+                return exportsLeftForToday.Where(d => d.Start <= now).Select(d => (d.Direction, d.Schedule));
             }
         }
 
         /// <summary>
         /// Will output a human-readable representation of a direction on the configuration
         /// </summary>
-        /// <param name="DirectionId"></param>
+        /// <param name="areaId"></param>
         /// <returns></returns>
-        public string GetDirectionName(long DirectionId)
+        public string GetDirectionName(long areaId)
         {
             string result = "";
             try
             {
-                var dir = _draftingDataService.DraftingData.Areas.FirstOrDefault(item => item.Id == DirectionId);
+                var dir = _draftingDataService.DraftingData.Areas.FirstOrDefault(item => item.Id == areaId);
                 result = dir?.Name ?? "";
             }
             catch { }
@@ -190,14 +190,14 @@ namespace DraftingService.Export
             AllCommandsPerDirection = await SchedulesToExportNow
                 .GroupBy(
                     d => d.InputDirectionConfig,
-                    d => d.Item2.Id,
-                    (key, elements) => (key, elements.ToArray())
+                    d => d.Schedule.Id,
+                    (key, elements) => (key, scheduleIds: elements.ToArray())
                 )
                 .ToAsyncEnumerable()
                 .SelectAwait(async data =>
                 {
                     var outputCommands = await _scopedMediatorProxy.Send(
-                        new GetDraftingCommandsRequest { ScheduleIds = data.Item2 }
+                        new GetDraftingCommandsRequest { ScheduleIds = data.scheduleIds }
                     ).ConfigureAwait(false);
 
                     return (
@@ -342,7 +342,7 @@ namespace DraftingService.Export
         /// <param name="draftingCommands"></param>
         private void UpdateDraftingState(
             TExportDirectionConfiguration direction,
-            IReadOnlyCollection<BradaRio.Shared.Api.Models.DraftingCommandDto> draftingCommands
+            IReadOnlyCollection<DraftingCommandDto> draftingCommands
         )
         {
             var directionIndex = Configuration.Directions.IndexOf(direction);
@@ -382,11 +382,11 @@ namespace DraftingService.Export
         {
             var collection = _database.GetCollection("DraftingHistory");
             var doc = new BsonDocument();
-            doc["_dataVerson"] = (BsonValue)1;
-            doc["draftedAt"] = (BsonValue)DateTime.UtcNow;
-            doc["timeId"] = (BsonValue)timeId;
-            doc["scheduleId"] = (BsonValue)scheduleId;
-            doc["areaId"] = (BsonValue)areaId;
+            doc["_dataVerson"] = 1;
+            doc["draftedAt"] = DateTime.UtcNow;
+            doc["timeId"] = timeId;
+            doc["scheduleId"] = scheduleId;
+            doc["areaId"] = areaId;
             doc["animalIds"] = new BsonArray(animalIds.Select(id => new BsonValue(id)));
 
             collection.Insert(doc);

@@ -38,7 +38,7 @@ namespace DraftingService.Export
 
         private static string GetTempFilePathWithExtension(string extension)
         {
-            var path = System.IO.Path.GetTempPath();
+            var path = Path.GetTempPath();
             var fileName = Guid.NewGuid().ToString() + extension;
             return Path.Combine(path, fileName);
         }

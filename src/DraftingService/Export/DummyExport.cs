@@ -27,10 +27,10 @@ namespace DraftingService.Export
 
         protected override async Task SendCommandsToDirection(
             long timeId,
-            BaseExportDirectionConfiguration Direction,
+            BaseExportDirectionConfiguration direction,
             ICollection<DraftingCommandDto> commands)
         {
-            var filename = $"DummyExport_{DateTimeOffset.Now.ToString("yyyyMMddTHHmmss")}_{Configuration.Directions.IndexOf(Direction)}.csv";
+            var filename = $"DummyExport_{DateTimeOffset.Now.ToString("yyyyMMddTHHmmss")}_{Configuration.Directions.IndexOf(direction)}.csv";
             var filePath = Path.Combine(Configuration.ExportFolder, filename);        
 
             using (var fileStream = File.OpenWrite(filePath))

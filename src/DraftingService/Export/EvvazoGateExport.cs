@@ -50,7 +50,7 @@ namespace DraftingService.Export
         protected override async Task EndSendCommandsToDirection(Exception endedWithException = null)
         {
             using HttpClient httpClient = _httpClientFactory.CreateClient();
-            var jsonObject = JsonConvert.SerializeObject(this._idsToSend.Values);
+            var jsonObject = JsonConvert.SerializeObject(_idsToSend.Values);
             _logger.LogInformation("HTTP POST to " + Configuration.IpAddress);
             _logger.LogInformation("With content: " + jsonObject);
             using var httpContent = new StringContent(jsonObject);
@@ -59,7 +59,7 @@ namespace DraftingService.Export
             await base.EndSendCommandsToDirection(endedWithException).ConfigureAwait(false);
         }
         
-        protected override Task SendCommandsToDirection(long timeId, BaseExportDirectionConfiguration Direction, ICollection<DraftingCommandDto> commands)
+        protected override Task SendCommandsToDirection(long timeId, BaseExportDirectionConfiguration direction, ICollection<DraftingCommandDto> commands)
         {
             var commandsBySchedule = commands.GroupBy(c => c.ScheduleName)
                 .ToDictionary(g => g.Key, g => g.ToList());

@@ -25,7 +25,7 @@ namespace DraftingService.Export
             IDatabase database, ILogger<MistroAndODonnelBaseExport<TExportConfiguration>> logger) : base(draftingDataService, dateTimeOffsetProvider, scopedMediatorProxy, options, database, logger)
         {
             _logger = logger;
-            this._draftingDataService = draftingDataService;
+            _draftingDataService = draftingDataService;
         }
 
         protected override Task BeginSendCommandsToDirection()
@@ -40,7 +40,7 @@ namespace DraftingService.Export
         {            
             var filename = "BradarioDraftingExport.csv";
             var filePath = Path.Combine(Configuration.ExportFolder, filename);
-            var allCommandsForThisDirection = AllCommandsPerDirection.Where(ac => ac.Item1 == direction).ToList();
+            var allCommandsForThisDirection = AllCommandsPerDirection.Where(ac => ac.Direction == direction).ToList();
 
             try
             {
@@ -64,10 +64,10 @@ namespace DraftingService.Export
                                 if (line.Contains("LatestAlertDate")) continue;
                                 var fields = line.Split(',');
                                 if (fields.Length < 3) continue;
-                                var AnimalNumberText = fields[0];
-                                if (int.TryParse(AnimalNumberText, out var AnimalNumber))
+                                var animalNumberText = fields[0];
+                                if (int.TryParse(animalNumberText, out var animalNumber))
                                 {
-                                    previousAnimalNumbers.Add(AnimalNumber);
+                                    previousAnimalNumbers.Add(animalNumber);
                                 }
                             }
 
@@ -82,7 +82,7 @@ namespace DraftingService.Export
                                     if (thisEntry == null) return false;
 
                                     // if entry not in all the commands for this direction:
-                                    if (!allCommandsForThisDirection.Any(ac => ac.Item2.Any(c => 
+                                    if (!allCommandsForThisDirection.Any(ac => ac.Commands.Any(c => 
                                         c.CowId == thisEntry.CowId && 
                                         (c.AlertStart != null && c.AlertStart == thisEntry.AlertStart))))
                                     {
@@ -99,11 +99,11 @@ namespace DraftingService.Export
 
                 draftableAnimalNumbers.AddRange(commands.Where(c => c.CowAnimalNumber.HasValue).Select(c => c.CowAnimalNumber.Value));
                 
-                var directionHex = direction.AreaId ?? 0;
-                var directionName = GetDirectionName(directionHex);
+                var areaId = direction.AreaId ?? 0;
+                var directionName = GetDirectionName(areaId);
                 draftableAnimalNumbers = draftableAnimalNumbers.Distinct().ToList();
 
-                await WriteFile(allCommandsForThisDirection.SelectMany(ac => ac.Item2).Where(c => c.CowAnimalNumber.HasValue && draftableAnimalNumbers.Contains(c.CowAnimalNumber.Value)).ToList(), filePath, directionName).ConfigureAwait(true);
+                await WriteFile(allCommandsForThisDirection.SelectMany(ac => ac.Commands).Where(c => c.CowAnimalNumber.HasValue && draftableAnimalNumbers.Contains(c.CowAnimalNumber.Value)).ToList(), filePath, directionName).ConfigureAwait(true);
 
             }
             catch (Exception)
@@ -112,15 +112,15 @@ namespace DraftingService.Export
             }
         }
 
-        private static async Task WriteFile(ICollection<DraftingCommandDto> DirectionsCows, string filePath, string DirectionName)
+        private static async Task WriteFile(ICollection<DraftingCommandDto> directionsCows, string filePath, string directionName)
         {
             using (var fileStream = File.Open(filePath, FileMode.Create)) // We are overwriting so Create instead of OpenOrCreate is correct
             using (var writer = new StreamWriter(fileStream))
             {
                 await writer.WriteLineAsync("AnimalNumber,Direction,Reason").ConfigureAwait(false);
-                foreach (var c in DirectionsCows)
+                foreach (var c in directionsCows)
                 {
-                    await writer.WriteLineAsync($"{c.CowAnimalNumber},{DirectionName},{c.ScheduleName}").ConfigureAwait(false);
+                    await writer.WriteLineAsync($"{c.CowAnimalNumber},{directionName},{c.ScheduleName}").ConfigureAwait(false);
                 }
                 await writer.FlushAsync().ConfigureAwait(false);
             }

@@ -1,4 +1,3 @@
-using DraftingService.Export;
 using DraftingService.Services;
 using DraftingService.Shared.Export;
 using BradaRio.Shared.Api.Models;
@@ -29,7 +28,7 @@ namespace DraftingService.Export
             _logger = logger;
         }
 
-        protected override async Task SendCommandsToDirection(long timeId, BaseExportDirectionConfiguration Direction, ICollection<DraftingCommandDto> commands)
+        protected override async Task SendCommandsToDirection(long timeId, BaseExportDirectionConfiguration direction, ICollection<DraftingCommandDto> commands)
         {
             var time = Configuration.Times.FirstOrDefault(t => t.TimeId == timeId);
             if (time == null || !time.MilkingSession.HasValue)
@@ -39,9 +38,9 @@ namespace DraftingService.Export
             }
 
             string directionName;
-            if (Direction == Configuration.Left)
+            if (direction == Configuration.Left)
                 directionName = "Left";
-            else if (Direction == Configuration.Right)
+            else if (direction == Configuration.Right)
                 directionName = "Right";
             else
             {

@@ -58,9 +58,9 @@ namespace DraftingService.Export
                                 if (split.Length >= 3)
                                 {
                                     var animalNumber = split[2];
-                                    if (int.TryParse(animalNumber, out var actualAnimaNumber))
+                                    if (int.TryParse(animalNumber, out var actualAnimalNumber))
                                     {
-                                        previousAnimalNumbers.Add(actualAnimaNumber);
+                                        previousAnimalNumbers.Add(actualAnimalNumber);
                                     }
                                 }
                             }
