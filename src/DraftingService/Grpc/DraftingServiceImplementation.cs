@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using DraftingService.Grpc;
+using DraftingService.Services;
 using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.Extensions.Logging;
@@ -9,9 +9,9 @@ namespace DraftingService.Grpc
     public class DraftingServiceImplementation : DraftingService.DraftingServiceBase
     {
         private readonly ILogger<DraftingServiceImplementation> _logger;
-        private global::DraftingService.Services.IDraftingDataService _draftingDataService;
+        private IDraftingDataService _draftingDataService;
 
-        public DraftingServiceImplementation(ILogger<DraftingServiceImplementation> logger, global::DraftingService.Services.IDraftingDataService draftingDataService)
+        public DraftingServiceImplementation(ILogger<DraftingServiceImplementation> logger, IDraftingDataService draftingDataService)
         {
             _logger = logger;
             _draftingDataService = draftingDataService;
@@ -21,8 +21,8 @@ namespace DraftingService.Grpc
         {
             return new DraftingStatusResponse()
             {
-                Active = _draftingDataService != null ? true : false,
-                Synchronised = _draftingDataService != null ? _draftingDataService.SyncStatus : false
+                Active = _draftingDataService != null,
+                Synchronised = _draftingDataService != null && _draftingDataService.SyncStatus
             };
         }
     }

@@ -13,12 +13,12 @@ namespace DraftingService.Services
     public class DraftingConfigurationsService : IDraftingConfigurationService
     {
         private readonly IDraftingExportsRepository _draftingExportsRepository;
-        private readonly System.IServiceProvider _serviceProvider;
+        private readonly IServiceProvider _serviceProvider;
 
-        public IDictionary<System.Guid, IBaseExport> Exports { get; } = new Dictionary<System.Guid, IBaseExport>();
+        public IDictionary<Guid, IBaseExport> Exports { get; } = new Dictionary<Guid, IBaseExport>();
         private Subject<Unit> Refreshed { get; } = new Subject<Unit>();
 
-        public DraftingConfigurationsService(IDraftingExportsRepository draftingExportsRepository, System.IServiceProvider serviceProvider)
+        public DraftingConfigurationsService(IDraftingExportsRepository draftingExportsRepository, IServiceProvider serviceProvider)
         {
             _draftingExportsRepository = draftingExportsRepository;
             _serviceProvider = serviceProvider;
@@ -104,7 +104,7 @@ namespace DraftingService.Services
             Refresh(configuration.Id);
         }
 
-        public void Refresh(System.Guid guid = default)
+        public void Refresh(Guid guid = default)
         {
             if (guid == default)
             {

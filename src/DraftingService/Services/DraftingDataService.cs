@@ -17,7 +17,7 @@ namespace DraftingService.Services
     public class DraftingDataService : IDraftingDataService
     {
         private readonly ILogger<DraftingDataService> _logger;
-        private readonly BradaRio.Shared.Commands.ScopedMediatorProxy _scopedMediatorProxy;
+        private readonly ScopedMediatorProxy _scopedMediatorProxy;
         private readonly IOptions<DraftingServiceOptions> _options;
         private readonly IAuthenticationService _authenticationService;
         public DraftingDataDto? DraftingData { get; private set; }
