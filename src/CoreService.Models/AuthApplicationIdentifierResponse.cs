@@ -1,8 +1,8 @@
 namespace CoreService.Models
 {
     /// <summary>
-    /// Correspond au contrat minimal JSON de CoreService POST /api/auth/application-identifier.
-    /// Les autres propriétés de la réponse HTTP sont ignorées (désérialisation partielle).
+    /// The minimal JSON contract of CoreService GET /api/auth/applicationIdentifier.
+    /// Other properties of the HTTP response are ignored (partial deserialisation).
     /// </summary>
     public class AuthApplicationIdentifierResponse
     {

@@ -1,7 +1,7 @@
 namespace CoreService.Models
 {
     /// <summary>
-    /// Corps de POST /api/auth/application-identifier : compte maître + compte entreprise liés.
+    /// Body of CoreService POST /api/auth/login: master account + linked company account.
     /// </summary>
     public class AuthLoginDto
     {

@@ -12,7 +12,7 @@ namespace CoreService.Models
         public string Type { get; set; }
 
         /// <summary>
-        /// Arbitrary JSON for the given Type (clé, revocationPolicy, message, purged, etc.).
+        /// Arbitrary JSON for the given Type (key, revocationPolicy, message, purged, etc.).
         /// </summary>
         public JObject Payload { get; set; }
     }

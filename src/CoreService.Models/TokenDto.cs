@@ -3,7 +3,7 @@ using System;
 namespace CoreService.Models
 {
     /// <summary>
-    /// Token applicatif + expiration UTC.
+    /// Application token + UTC expiry.
     /// </summary>
     public class TokenDto
     {
