@@ -3,11 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using BradaRio.Shared.Api.Models;
 using BradaRio.Shared.Commands;
 using DraftingService.Commands;
 using DraftingService.Data;
+using DraftingService.Services;
 using DraftingService.Utils;
 using LiteDB;
 using Microsoft.Extensions.DependencyInjection;
@@ -71,6 +74,26 @@ namespace DraftingService.Tests
         }
 
         [Fact]
+        public async Task Drafting_data_still_loading_at_logout_does_not_outlast_it()
+        {
+            await _standIns.CoreService.Login("farmer", "42");
+            var cloud = new SlowDataApiClient();
+            using var factory = new DraftingServiceFactory(configureServices: services => services.AddSingleton<IDraftingApiClient>(cloud));
+            var client = factory.CreateClient();
+            await cloud.Asked.Task.WaitAsync(TimeSpan.FromSeconds(15));
+
+            await _standIns.CoreService.Logout();
+            Assert.True(await Eventually.True(async () => (await client.GetAsync("/api/auth/login")).StatusCode == HttpStatusCode.NotFound));
+            var dataService = factory.Services.GetRequiredService<IDraftingDataService>();
+            var loaded = dataService.DraftingDataChanged.FirstAsync(_ => dataService.DraftingData != null).ToTask();
+            cloud.Answer.SetResult();
+            await loaded.WaitAsync(TimeSpan.FromSeconds(15));
+
+            // the logout, seen while the data was loading, still has the last word
+            Assert.True(await Eventually.True(async () => (await client.GetAsync("/api/drafting/areas")).StatusCode == HttpStatusCode.NotFound, 5));
+        }
+
+        [Fact]
         public async Task DummyExport_writes_a_csv_per_direction_records_history_and_metrics_and_sends_each_alert_once()
         {
             var metricsBefore = _standIns.Kept("/bradario/private/farmnetwork/installedmodules/batchupdate").Length;
@@ -127,6 +150,19 @@ namespace DraftingService.Tests
             // the next run sends no alert twice, yet the file it overwrites keeps the cow whose alert is still on
             await RunAgain(factory);
             Assert.Contains("||503||", File.ReadAllText(file));
+        }
+
+        [Theory]
+        [InlineData("MistroExport", "BradarioDraftingExport.csv")]
+        [InlineData("ProtrackG1Export", "Heatdetect.txt")]
+        public async Task A_file_that_cannot_be_written_is_not_recorded_as_sent(string exportType, string fileName)
+        {
+            var folder = DraftingServiceFactory.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, fileName));
+            using var factory = await StartWith(new JObject { ["exportType"] = exportType, ["left"] = Area(1) }, folder: folder);
+
+            Assert.True(await Eventually.True(() => Exported(factory)));
+            Assert.Equal(0, factory.Services.GetRequiredService<IDatabase>().GetCollection("DraftingState").Count());
         }
 
         [Fact]
@@ -202,6 +238,23 @@ namespace DraftingService.Tests
 
             Assert.True(await Eventually.True(async () => await Exported(factory) && history.Count() == 1));
             Assert.Equal(2, (int)history.FindAll().Single()["_dataVerson"]);
+        }
+
+        private class SlowDataApiClient : IDraftingApiClient
+        {
+            private readonly IDraftingApiClient _cloud = RestService.For<IDraftingApiClient>("http://localhost:5000");
+
+            public TaskCompletionSource Asked { get; } = new TaskCompletionSource();
+            public TaskCompletionSource Answer { get; } = new TaskCompletionSource();
+            public Task<DraftingCommandDto[]> GetDraftingCommands(System.Collections.Generic.ICollection<long> scheduleIds) => _cloud.GetDraftingCommands(scheduleIds);
+            public Task PostDraftingHistory(DraftingHistoriesDto histories) => _cloud.PostDraftingHistory(histories);
+
+            public async Task<DraftingDataDto> GetDraftingData()
+            {
+                Asked.TrySetResult();
+                await Answer.Task;
+                return await _cloud.GetDraftingData();
+            }
         }
 
         private class RefusingHistoryApiClient : IDraftingApiClient

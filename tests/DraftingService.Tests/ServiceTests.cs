@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
+using CoreService.Client;
+using CoreService.Models;
 using DraftingService.Data;
 using DraftingService.Grpc;
 using DraftingService.Shared.TickService.Models;
@@ -59,6 +62,17 @@ namespace DraftingService.Tests
         }
 
         [Fact]
+        public async Task A_service_waiting_to_notify_its_start_again_stops_cleanly()
+        {
+            var coreService = new RefusingCoreServiceClient();
+            var factory = new DraftingServiceFactory(configureServices: services => services.AddSingleton<IRemoteCoreServiceClient>(coreService));
+            factory.CreateClient();
+            await coreService.Refused.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            await factory.DisposeAsync();
+        }
+
+        [Fact]
         public async Task Uptime_hub_ticks()
         {
             using var factory = new DraftingServiceFactory();
@@ -98,6 +112,17 @@ namespace DraftingService.Tests
             var document = JObject.Parse(await factory.CreateClient().GetStringAsync("/swagger/v1/swagger.json"));
             var example = document.SelectToken("paths['/api/drafting/exports/configurations'].post.requestBody.content['application/json'].example");
             Assert.Equal("ProtrackG3Export", (string)example["exportType"]);
+        }
+
+        private class RefusingCoreServiceClient : IRemoteCoreServiceClient
+        {
+            public TaskCompletionSource Refused { get; } = new TaskCompletionSource();
+
+            public Task PostNotify(CoreNotifyDto dto)
+            {
+                Refused.TrySetResult();
+                throw new HttpRequestException("refused");
+            }
         }
     }
 }

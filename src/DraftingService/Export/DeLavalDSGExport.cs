@@ -83,7 +83,7 @@ namespace DraftingService.Export
                         var logFile = new FileInfo(Path.Combine(_options.Value.LogFileLocation, "IsoOut.txt"));
                         var isoLog = new FileInfo(Path.Combine(_options.Value.LogFileLocation, "IsoLog.txt"));
 
-                        var process = Process.Start(isoPath, $"-f \"{exportFileInfo.FullName}\" -o \"{logFile.FullName}\" -l \"{isoLog.FullName}\"");
+                        using var process = Process.Start(isoPath, $"-f \"{exportFileInfo.FullName}\" -o \"{logFile.FullName}\" -l \"{isoLog.FullName}\"");
 
                         await process.WaitForExitAsync().ConfigureAwait(false);
                         if (process.ExitCode != 0)

@@ -106,9 +106,10 @@ namespace DraftingService.Export
                 await WriteFile(allCommandsForThisDirection.SelectMany(ac => ac.Commands).Where(c => c.CowAnimalNumber.HasValue && draftableAnimalNumbers.Contains(c.CowAnimalNumber.Value)).ToList(), filePath, directionName).ConfigureAwait(true);
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                _logger.LogError($"Could not write export file {filePath}");
+                _logger.LogError(e, $"Could not write export file {filePath}");
+                throw;
             }
         }
 

@@ -87,9 +87,10 @@ namespace DraftingService.Export
                 draftableAnimalNumbers = draftableAnimalNumbers.Distinct().ToList();
                 await WriteFile(filePath, draftableAnimalNumbers).ConfigureAwait(false);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                _logger.LogError("Could not write export file " + filePath);
+                _logger.LogError(e, "Could not write export file " + filePath);
+                throw;
             }
 
         }

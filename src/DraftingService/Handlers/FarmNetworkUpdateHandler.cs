@@ -159,10 +159,10 @@ namespace DraftingService.Handlers
 
                 };
 
-                var process = Process.Start(startinfo);
-                var cts = new CancellationTokenSource();
+                using var process = Process.Start(startinfo);
+                using var cts = new CancellationTokenSource();
                 cts.CancelAfter(TimeSpan.FromMinutes(15));
-                token.Register(() => cts.Cancel()); //Cancel if main cancellation token is cancelled
+                using var registration = token.Register(() => cts.Cancel()); //Cancel if main cancellation token is cancelled
                 
                 
                 try
@@ -191,6 +191,10 @@ namespace DraftingService.Handlers
                 {
                     _logger.LogWarning("Update timed out");
                     Errors[updatable.Module.Name] = UpdateErrors.UpdaterTimeout;
+                    if (!token.IsCancellationRequested)
+                    {
+                        process.Kill(true);
+                    }
                 }
             }
 

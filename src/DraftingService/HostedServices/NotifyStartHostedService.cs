@@ -57,7 +57,7 @@ namespace DraftingService.HostedServices
                 catch
                 {
                     _logger.LogInformation("Notification sent failed, trying again in 1 minute");
-                    await Task.Delay(TimeSpan.FromMinutes(1), _cts.Token).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromMinutes(1), _cts.Token).ContinueWith(_ => { }, TaskScheduler.Default).ConfigureAwait(false);
                 }
             }
         }

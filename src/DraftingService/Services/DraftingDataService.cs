@@ -40,7 +40,8 @@ namespace DraftingService.Services
                         .Interval(_options.Value.DataRefreshInterval, schedulerProvider.Default)
                         .Select(_ => Unit.Default)
                 )
-                .SelectMany(_ => ReloadDataAsync())
+                .Select(_ => Observable.FromAsync(ReloadDataAsync))
+                .Concat()
                 .Subscribe();
         }
 
