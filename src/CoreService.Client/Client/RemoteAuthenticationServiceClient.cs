@@ -103,10 +103,7 @@ namespace CoreService.Client
             if (!_cts.IsCancellationRequested)
                 _cts.Cancel();
             _cts.Dispose();
-            Task.Run(async () =>
-            {
-                await _authenticationHubConnection.DisposeAsync().ConfigureAwait(false);
-            });
+            await _authenticationHubConnection.DisposeAsync().ConfigureAwait(false);
             await _reconnectLoop.ConfigureAwait(false);
             await base.DisposeAsync();
         }

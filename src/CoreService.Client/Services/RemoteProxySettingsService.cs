@@ -12,7 +12,7 @@ namespace CoreService.Client
 {
     public class RemoteProxySettingsService : IProxySettingsService, IAsyncDisposable
     {
-        private readonly ILogger<RemoteAuthenticationServiceGrpcClient> _log;
+        private readonly ILogger<RemoteProxySettingsService> _log;
         private readonly ProxySettingsService.ProxySettingsServiceClient _proxySettingsServiceClient;
         private readonly CancellationTokenSource _cts;
         private readonly Task _runTask;
@@ -24,7 +24,7 @@ namespace CoreService.Client
         private bool _disposed = false;
 
         public RemoteProxySettingsService(
-            ILogger<RemoteAuthenticationServiceGrpcClient> log,
+            ILogger<RemoteProxySettingsService> log,
             ProxySettingsService.ProxySettingsServiceClient proxySettingsServiceClient)
         {
             _log = log;
